@@ -25,7 +25,8 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         public RollingFileTraceListener(string name, string suffix)
             : base(name)
         {
-            CreateLogger(suffix);
+            // Without a suffix, a listener logs like the one made from configuration.
+            CreateLogger(suffix ?? "");
         }
 
         private void CreateLogger(string suffix)
