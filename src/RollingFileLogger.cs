@@ -306,9 +306,10 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         {
             if (_buffer.Count > 0)
             {
+                // An earlier pass may have left the flushed event set, so it is reset before the
+                // writer is woken.
+                _bufferFlushedEvent.Reset();
                 _wakeUpEvent.Set();
-                // The flushed event is auto-reset and may already be set by an earlier pass, so
-                // this wait can return before the newest messages are written.
                 _bufferFlushedEvent.WaitOne(timeout_ms);
             }
         }
@@ -320,6 +321,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
                 _writerThread = new Thread(DoWork);
                 _writerThread.IsBackground = true;
                 _writerThread.Start();
+                AppDomain.CurrentDomain.ProcessExit += (sender, args) => StopWriterThread();
             }
         }
 
