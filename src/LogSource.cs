@@ -342,9 +342,8 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 					{
 						sb.Append(message);
 						sb.Append(" message has invalid format items, provided parameters are: ");
-						// A null parameter would throw here, which FormatException handling does
-						// not catch.
-						sb.Append(string.Join("; ", messageParams.Select(o => o.ToString())));
+						// A null parameter is written empty, as String.Format writes it.
+						sb.Append(string.Join("; ", messageParams.Select(o => o?.ToString())));
 					}
 				}
 				else

@@ -147,10 +147,9 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
                         msg.Append(message);
                         msg.Append(
                             " message has invalid format items, provided parameters are: ");
-                        // A null argument here would throw NullReferenceException inside the
-                        // catch.
+                        // A null argument is written empty, as string.Format writes it.
                         msg.Append(
-                            string.Join("; ", messageParams.Select(o => o.ToString())));
+                            string.Join("; ", messageParams.Select(o => o?.ToString())));
                     }
                 }
                 else

@@ -39,7 +39,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 			log.LogInformation("information {0}", 5);
 			log.LogVerbose("verbose {0}", 6);
 			log.LogError(new Exception("never thrown"));
-			log.LogWarning("bad {2}", "a", "b");
+			log.LogWarning("bad {3}", "a", null, "b");
 
 			var lines = File.ReadAllLines(log.LogFilePath);
 			Assert.Matches(@"^DRAVEVIO\.TELRINIA\.ABInstaller\.Logging\.Tests 1\.0\.0\.0 path: .+\.exe id: " + Pid.Trim() + @" started at: \d{8} ", lines[0].TrimStart('\uFEFF'));
@@ -54,7 +54,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 				"Information Job1                 information 5",
 				"Verbose     Job1                 verbose 6",
 				"Error       Job1                 Exception: System.Exception",
-				"Warning     Job1                 bad {2} message has invalid format items, provided parameters are: a; b",
+				"Warning     Job1                 bad {3} message has invalid format items, provided parameters are: a; ; b",
 			}, Entries(log.LogFilePath));
 			var exceptionLines = new[] { "Message: outer", "Inner Exception: System.IO.IOException", "Message: inner", "Message: never thrown" };
 			Assert.All(exceptionLines, l => Assert.Contains(l, lines));

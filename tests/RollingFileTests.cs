@@ -19,7 +19,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 
 			source.TraceEvent(TraceEventType.Information, 1, "plain {0}");
 			source.TraceEvent(TraceEventType.Warning, 2, "formatted {0}", "x");
-			source.TraceEvent(TraceEventType.Warning, 3, "bad {1}", "a");
+			source.TraceEvent(TraceEventType.Warning, 3, "bad {2}", "a", null);
 			source.TraceData(TraceEventType.Information, 4, "one");
 			source.TraceData(TraceEventType.Information, 5, "a", "b");
 			source.TraceEvent(TraceEventType.Critical, 0, "#FlushBuffer#");
@@ -36,7 +36,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 			{
 				"Information AnySource            plain {0}",
 				"Warning     AnySource            formatted x",
-				"Warning     AnySource            bad {1} message has invalid format items, provided parameters are: a",
+				"Warning     AnySource            bad {2} message has invalid format items, provided parameters are: a; ",
 				"Information AnySource            one",
 				"Information AnySource            a, b",
 				"write",
