@@ -342,25 +342,24 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 
         private void DoWork()
         {
-            try
+            // The writer wakes every 200 ms or when FlushBuffer signals, and drains whatever
+            // is queued.
+            while (!_cancelRequested)
             {
-                // The writer wakes every 200 ms or when FlushBuffer signals, and drains whatever
-                // is queued.
-                while (!_cancelRequested)
+                try
                 {
                     if (_buffer.Count > 0)
                     {
                         WriteBufferToFile();
                         _bufferFlushedEvent.Set();
                     }
-                    _wakeUpEvent.WaitOne(200);
                 }
-            }
-            catch (Exception ex)
-            {
-                // Any exception ends the writer loop for good; later buffered messages stay in the
-                // queue.
-                Log.Detailed.LogError(ex);
+                catch (Exception ex)
+                {
+                    // A failed pass is logged, and the next pass writes what is still queued.
+                    Log.Detailed.LogError(ex);
+                }
+                _wakeUpEvent.WaitOne(200);
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -15,6 +16,8 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 
 		private static readonly string UserFile = Path.Combine(Path.GetDirectoryName(ExamplePath), "LogSources.user.config");
 
+		private static readonly string SummaryFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "ABInstallerExample", "Logs", "AutomationBuilderInstaller_Summary.log");
+
 		/// <summary>
 		/// Runs the example and returns its exit code and the lines that it wrote to its Summary
 		/// and Detailed files.
@@ -27,10 +30,15 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 				var paths = process.StandardOutput.ReadToEnd().Split('\n');
 				process.WaitForExit();
 				var pid = " " + process.Id.ToString().PadLeft(5) + " ";
-				summary = File.ReadAllLines(paths[0].Trim()).Where(l => l.IndexOf(pid) == 21).ToArray();
-				detailed = File.ReadAllLines(paths[1].Trim()).Where(l => l.IndexOf(pid) == 21).ToArray();
+				summary = Entries(paths[0].Trim(), pid);
+				detailed = Entries(paths[1].Trim(), pid);
 				return process.ExitCode;
 			}
+		}
+
+		private static string[] Entries(string path, string pid)
+		{
+			return File.Exists(path) ? File.ReadAllLines(path).Where(l => l.IndexOf(pid) == 21).ToArray() : new string[0];
 		}
 
 		[Fact]
@@ -43,6 +51,24 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 			Assert.EndsWith("Error       Example              Step 2 failed", summary.Last());
 			Assert.Equal(3, summary.Length);
 			Assert.Equal(summary, detailed);
+		}
+
+		[Fact]
+		public void BufferedWriter_LogsAFailedPassAndGoesOnWithTheNext()
+		{
+			File.Delete(SummaryFile);
+			Directory.CreateDirectory(SummaryFile);
+
+			try
+			{
+				Assert.Equal(0, RunExample(out var summary, out var detailed));
+				Assert.Empty(summary);
+				Assert.True(detailed.Count(l => l.EndsWith("Error       Logging              Exception: System.UnauthorizedAccessException")) > 1);
+			}
+			finally
+			{
+				Directory.Delete(SummaryFile);
+			}
 		}
 
 		[Fact]
