@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DRAVEVIO.TELRINIA.ABInstaller.Logging;
 
 namespace Example
@@ -14,6 +15,8 @@ namespace Example
 		{
 			var log = new LogSource("Example", "Example installer steps", LogSource.SUMMARY);
 			log.LogInformation("Installing {0}", "component A");
+			// The step takes a while, so the writer thread writes the first entry before the next ones.
+			Thread.Sleep(300);
 			log.LogWarning("Disk space is low");
 			log.LogError(new InvalidOperationException("Step failed", new IOException("File is locked")), "Step {0} failed", 2);
 
