@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
@@ -205,17 +206,30 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 
         /// <summary>
         /// Writes the entry assembly, this process and every other running process with the same
-        /// name, so a shared file shows which instances wrote into it.
+        /// name that it may read, so a shared file shows which instances wrote into it.
         /// </summary>
         private void WriteHeader(StreamWriter writer)
         {
-            var process = Process.GetCurrentProcess();
-
-            writer.WriteLine($"{Assembly.GetEntryAssembly().GetName().Name} {Assembly.GetEntryAssembly().GetName().Version} path: {Assembly.GetEntryAssembly().Location} id: {process.Id} started at: {process.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
-            foreach (var p in Process.GetProcessesByName(process.ProcessName))
+            using (var process = Process.GetCurrentProcess())
             {
-                if (p.Id != process.Id)
-                    writer.WriteLine($"Other instance: {p.MainModule.FileVersionInfo.FileVersion} path: {p.MainModule.FileVersionInfo.FileName} id: {p.Id} started at: {p.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
+                writer.WriteLine($"{Assembly.GetEntryAssembly().GetName().Name} {Assembly.GetEntryAssembly().GetName().Version} path: {Assembly.GetEntryAssembly().Location} id: {process.Id} started at: {process.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
+                foreach (var p in Process.GetProcessesByName(process.ProcessName))
+                {
+                    try
+                    {
+                        if (p.Id != process.Id)
+                            writer.WriteLine($"Other instance: {p.MainModule.FileVersionInfo.FileVersion} path: {p.MainModule.FileVersionInfo.FileName} id: {p.Id} started at: {p.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
+                    }
+                    catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
+                    {
+                        // A process of another account or bitness, or one that has exited, hides
+                        // its module and start time, so it is left out.
+                    }
+                    finally
+                    {
+                        p.Dispose();
+                    }
+                }
             }
 
             writer.WriteLine(Environment.OSVersion);
