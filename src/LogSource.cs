@@ -532,9 +532,9 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 				// matches none of the known kinds.
 				if (typeof(IOException).IsInstanceOfType(exception))
 				{
-					sb.Append(exception.Message + Environment.NewLine + defaultMessage);
+					sb.Append(exception.Message);
 				}
-				else if (typeof(OutOfMemoryException).IsInstanceOfType(exception) || exception.Message.IndexOf("Out of memory") > 0)
+				else if (typeof(OutOfMemoryException).IsInstanceOfType(exception) || exception.Message.IndexOf("Out of memory") >= 0)
 				{
 					sb.Append("System is running on very less virtual memory." + Environment.NewLine + "Please close all unused programs, restart " + applicationName + " and try again.");
 				}
@@ -544,9 +544,9 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 				}
 				else if (typeof(IOException).IsInstanceOfType(orgException))
 				{
-					sb.Append(orgException.Message + Environment.NewLine + defaultMessage);
+					sb.Append(orgException.Message);
 				}
-				else if (typeof(OutOfMemoryException).IsInstanceOfType(orgException) || orgException.Message.IndexOf("Out of memory") > 0)
+				else if (typeof(OutOfMemoryException).IsInstanceOfType(orgException) || orgException.Message.IndexOf("Out of memory") >= 0)
 				{
 					sb.Append("System is running on very less virtual memory." + Environment.NewLine + "Please close all unused programs, restart " + applicationName + " and try again.");
 				}
