@@ -30,7 +30,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
             if (!_allInstances.ContainsKey(suffix))
             {
                 // A losing thread also builds an instance, and the constructor starts a writer
-                // thread for it even though that instance is dropped.
+                // thread for it; that thread is stopped when the instance is dropped.
                 var rfl = new RollingFileLogger(suffix);
                 // Try to add to the dictionary. If already exists, use the existing instance.
                 while (!_allInstances.TryAdd(suffix, rfl))
@@ -39,7 +39,10 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
                     // TryAdd failing means another thread already stored this suffix, so its
                     // instance is returned instead.
                     if (_allInstances.TryGetValue(suffix, out existing))
+                    {
+                        rfl.StopWriterThread();
                         return existing;
+                    }
                     Thread.Sleep(500);
                 }
 
