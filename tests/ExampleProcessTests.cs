@@ -51,17 +51,14 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging.Tests
 			Assert.EndsWith("Error       Example              Step 2 failed", summary.Last());
 			Assert.Equal(3, summary.Length);
 			Assert.Equal(summary, detailed);
-		}
 
-		[Fact]
-		public void BufferedWriter_LogsAFailedPassAndGoesOnWithTheNext()
-		{
+			// A pass that fails, here on a directory in place of the Summary file, is logged, and
+			// the writer goes on with the next.
 			File.Delete(SummaryFile);
 			Directory.CreateDirectory(SummaryFile);
-
 			try
 			{
-				Assert.Equal(0, RunExample(out var summary, out var detailed));
+				Assert.Equal(0, RunExample(out summary, out detailed));
 				Assert.Empty(summary);
 				Assert.True(detailed.Count(l => l.EndsWith("Error       Logging              Exception: System.UnauthorizedAccessException")) > 1);
 			}
