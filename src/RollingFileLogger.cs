@@ -61,8 +61,8 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         /// Defaults used when the app setting is missing or not an integer; 10 means a file rolls
         /// once it passes 10 whole megabytes.
         /// </summary>
-        private readonly int _maxLogFileSizeInMegabyte = 10;
-        private readonly int _logFilesToKeep = 2;
+        private readonly int _maxLogFileSizeInMegabyte = LogConstants.DefaultMaxLogFileSizeInMegabyte;
+        private readonly int _logFilesToKeep = LogConstants.DefaultLogFilesToKeep;
         private readonly bool _useBuffering; // by default set to false
 
         private ConcurrentQueue<string> _buffer = new ConcurrentQueue<string>();
@@ -95,22 +95,22 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
             _logFilePath = Path.Combine(_logDirectory, GetLogFileName());
 
             int maxSize;
-            if (ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.MaxLogFileSizeInMegabyte"] != null
-                && Int32.TryParse(ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.MaxLogFileSizeInMegabyte"], out maxSize))
+            if (ConfigurationManager.AppSettings[LogConstants.MaxLogFileSizeInMegabyteKey] != null
+                && Int32.TryParse(ConfigurationManager.AppSettings[LogConstants.MaxLogFileSizeInMegabyteKey], out maxSize))
             {
                 _maxLogFileSizeInMegabyte = maxSize;
             }
 
             int filesToKeep;
-            if (ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.LogFilesToKeep"] != null
-                && Int32.TryParse(ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.LogFilesToKeep"], out filesToKeep))
+            if (ConfigurationManager.AppSettings[LogConstants.LogFilesToKeepKey] != null
+                && Int32.TryParse(ConfigurationManager.AppSettings[LogConstants.LogFilesToKeepKey], out filesToKeep))
             {
                 _logFilesToKeep = filesToKeep;
             }
 
             bool useBuffer;
-            if (ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.UseBufferForLogItems"] != null
-                && Boolean.TryParse(ConfigurationManager.AppSettings["DRAVEVIO.TELRINIA.ABInstaller.Logging.UseBufferForLogItems"], out useBuffer))
+            if (ConfigurationManager.AppSettings[LogConstants.UseBufferForLogItemsKey] != null
+                && Boolean.TryParse(ConfigurationManager.AppSettings[LogConstants.UseBufferForLogItemsKey], out useBuffer))
             {
                 _useBuffering = useBuffer;
             }
@@ -150,7 +150,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
                 // created it; the line is then not written at all.
                 if (_mutex == null)
                 {
-                    _mutex = new Mutex(false, "DRAVEVIO_ErrorLoggingMutex");
+                    _mutex = new Mutex(false, LogConstants.LogfileMutexName);
                 }
             }
             catch (UnauthorizedAccessException)
@@ -376,7 +376,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
                     // A failed pass is logged, and the next pass writes what is still queued.
                     Log.Detailed.LogError(ex);
                 }
-                _wakeUpEvent.WaitOne(200);
+                _wakeUpEvent.WaitOne(LogConstants.WriterThreadLoopTime_ms);
             }
         }
 
@@ -387,7 +387,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
             {
                 if (_mutex == null)
                 {
-                    _mutex = new Mutex(false, "DRAVEVIO_ErrorLoggingMutex");
+                    _mutex = new Mutex(false, LogConstants.LogfileMutexName);
                 }
             }
             catch (UnauthorizedAccessException)

@@ -79,7 +79,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         {
             // This control message is handled before the filter, so a flush request always goes
             // through and never appears in the log.
-            if (message == "#FlushBuffer#")
+            if (message == LogConstants.FlushBuffer)
             {
                 _logger.FlushBuffer(1000);
                 return;
