@@ -215,13 +215,13 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         {
             using (var process = Process.GetCurrentProcess())
             {
-                writer.WriteLine($"{Assembly.GetEntryAssembly().GetName().Name} {Assembly.GetEntryAssembly().GetName().Version} path: {Assembly.GetEntryAssembly().Location} id: {process.Id} started at: {process.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
+                writer.WriteLine($"{Assembly.GetEntryAssembly().GetName().Name} {Assembly.GetEntryAssembly().GetName().Version} path: {Assembly.GetEntryAssembly().Location} id: {process.Id} started at: {process.StartTime.ToString(LogConstants.TimeStampPattern)}");
                 foreach (var p in Process.GetProcessesByName(process.ProcessName))
                 {
                     try
                     {
                         if (p.Id != process.Id)
-                            writer.WriteLine($"Other instance: {p.MainModule.FileVersionInfo.FileVersion} path: {p.MainModule.FileVersionInfo.FileName} id: {p.Id} started at: {p.StartTime.ToString("yyyyMMdd HH:mm:ss.fff")}");
+                            writer.WriteLine($"Other instance: {p.MainModule.FileVersionInfo.FileVersion} path: {p.MainModule.FileVersionInfo.FileName} id: {p.Id} started at: {p.StartTime.ToString(LogConstants.TimeStampPattern)}");
                     }
                     catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException)
                     {
@@ -240,7 +240,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 
         private string GetLogFileName()
         {
-            return $"{GetLogFileNameWithoutExtension()}.log";
+            return string.Format(LogConstants.LogFilePattern, GetLogFileNameWithoutExtension());
         }
 
         /// <summary>
@@ -258,13 +258,13 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         /// </summary>
         private string GetRolloverFilePath()
         {
-            var newLogFileName = $"{GetLogFileNameWithoutExtension()}_{DateTime.Now.ToString("yyyyMMdd_HHmmssfff")}.log";
+            var newLogFileName = string.Format(LogConstants.RolloverLogFilePattern, GetLogFileNameWithoutExtension(), DateTime.Now.ToString(LogConstants.FileNameTimeStampPattern));
             return Path.Combine(_logDirectory, newLogFileName);
         }
 
         private string GetRolloverFilePattern()
         {
-            return $"{GetLogFileNameWithoutExtension()}_{"*"}.log";
+            return string.Format(LogConstants.RolloverLogFilePattern, GetLogFileNameWithoutExtension(), "*");
         }
 
         /// <summary>
@@ -273,11 +273,9 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
         /// </summary>
         private bool MustRollover()
         {
-            const int fileSizeFactor = 1024 * 1024;
-
             if (File.Exists(_logFilePath))
             {
-                var currentLogFileSizeInMegabytes = new FileInfo(_logFilePath).Length / fileSizeFactor;
+                var currentLogFileSizeInMegabytes = new FileInfo(_logFilePath).Length / LogConstants.BytePerMb;
                 if (currentLogFileSizeInMegabytes > _maxLogFileSizeInMegabyte)
                 {
                     return true;

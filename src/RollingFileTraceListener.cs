@@ -113,7 +113,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 
             // Matches the column layout of Format, with a fixed source label, so Fail lines line
             // up with ordinary events.
-            WriteLine(string.Format("{0} {1} {2} {3} {4} {5}", DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff"), Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture).PadLeft(5), Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture).PadLeft(4), TraceEventType.Error.ToString().PadRight(11), ("TraceListenerFail").PadRight(20), msg.ToString()));
+            WriteLine(string.Format("{0} {1} {2} {3} {4} {5}", DateTime.Now.ToString(LogConstants.TimeStampPattern), Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture).PadLeft(LogConstants.ProcessIdWidth), Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture).PadLeft(LogConstants.ThreadIdWidth), TraceEventType.Error.ToString().PadRight(LogConstants.EventTypeIdWidth), "TraceListenerFail".PadRight(LogConstants.SourceWidth), msg.ToString()));
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
             // Columns are padded to fixed widths (pid 5, thread 4, type 11, source 20) so lines
             // align; a null source throws here.
             return
-                $"{eventCache.DateTime.ToLocalTime().ToString("yyyyMMdd HH:mm:ss.fff")} {eventCache.ProcessId.ToString(CultureInfo.InvariantCulture).PadLeft(5)} {eventCache.ThreadId.PadLeft(4)} {eventType.ToString().PadRight(11)} {source.PadRight(20)} {message}";
+                $"{eventCache.DateTime.ToLocalTime().ToString(LogConstants.TimeStampPattern)} {eventCache.ProcessId.ToString(CultureInfo.InvariantCulture).PadLeft(LogConstants.ProcessIdWidth)} {eventCache.ThreadId.PadLeft(LogConstants.ThreadIdWidth)} {eventType.ToString().PadRight(LogConstants.EventTypeIdWidth)} {source.PadRight(LogConstants.SourceWidth)} {message}";
 
         }
     }
