@@ -56,9 +56,9 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 				// the summary file, not the extra detailed one.
 				foreach (TraceListener listener in _source.Listeners)
 				{
-					if (listener is RollingFileTraceListener)
+					if (listener is RollingFileTraceListener rollingFileListener)
 					{
-						return ((RollingFileTraceListener)listener).LogFilePath;
+						return rollingFileListener.LogFilePath;
 					}
 				}
 				return null;
