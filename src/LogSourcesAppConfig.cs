@@ -65,7 +65,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 			ConfigurationElementCollection sources = diag.ElementInformation.Properties["sources"].Value as ConfigurationElementCollection;
 			ConfigurationElementCollection switches = diag.ElementInformation.Properties["switches"].Value as ConfigurationElementCollection;
 
-			var offSwitchNames = new Dictionary<string, string>();
+			var switchValues = new Dictionary<string, string>();
 			foreach (var switchInfo in switches)
 			{
 				var sw = ((ConfigurationElement)switchInfo).ElementInformation;
@@ -73,7 +73,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 				string swValue = sw.Properties["value"].Value as string;
 				// Maps switch names to their value text so sources that refer to a shared switch
 				// can be resolved.
-				offSwitchNames[swName] = swValue;
+				switchValues[swName] = swValue;
 			}
 
 			foreach (var sourceInfo in sources)
@@ -91,7 +91,7 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 				if (logsrcValue == null)
 				{
 					// A switchName not declared under switches throws KeyNotFoundException.
-					logsrcValue = offSwitchNames[logsrcSwitchName];
+					logsrcValue = switchValues[logsrcSwitchName];
 				}
 
 				SourceLevels swValue;

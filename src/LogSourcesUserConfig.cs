@@ -63,13 +63,13 @@ namespace DRAVEVIO.TELRINIA.ABInstaller.Logging
 		{
 			LogSourceConfigList list = new LogSourceConfigList();
 			// Sorted by name so saved files are stable between runs.
-			foreach (var logSouceName in Config.Keys.OrderBy(x => x))
+			foreach (var logSourceName in Config.Keys.OrderBy(x => x))
 			{
 				LogSourceConfig current = new LogSourceConfig()
 				{
-					Name = logSouceName,
+					Name = logSourceName,
 					Type = "System.Diagnostics.SourceSwitch",
-					Level = Config[logSouceName].ToString().ToLower()
+					Level = Config[logSourceName].ToString().ToLower()
 				};
 				list.Add(current);
 			}
